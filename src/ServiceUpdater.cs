@@ -232,9 +232,9 @@ namespace ServiceMaintenance {
                 return;
             }
 
-            // GetProcessesByName matches names without extension, so running copies are found only
-            // when DestName has no ".exe".
-            Process[] running = Process.GetProcessesByName(aFile);
+            // GetProcessesByName matches names without extension, so the installed file's name is
+            // looked up without its ".exe".
+            Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(file));
             foreach (Process p in running) {
                 p.Kill();
             }
