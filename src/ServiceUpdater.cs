@@ -237,6 +237,12 @@ namespace ServiceMaintenance {
             Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(file));
             foreach (Process p in running) {
                 p.Kill();
+                // Kill is asynchronous, so the copy waits until the process has exited and its
+                // file is free. HasExited is polled because Mono's WaitForExit doesn't wait for a
+                // process it didn't start.
+                while (!p.HasExited) {
+                    System.Threading.Thread.Sleep(100);
+                }
             }
 
             try {
@@ -290,10 +296,11 @@ namespace ServiceMaintenance {
             }catch{
             }
             try{
-                EventLog objEventLog = new EventLog();
-                objEventLog.Source = "MANUALCUT_UPDATE";
-                objEventLog.Log = "MANUALCUT_UPDATE";
-                objEventLog.WriteEntry(message, SType, 0);
+                using (EventLog objEventLog = new EventLog()){
+                    objEventLog.Source = "MANUALCUT_UPDATE";
+                    objEventLog.Log = "MANUALCUT_UPDATE";
+                    objEventLog.WriteEntry(message, SType, 0);
+                }
             }catch{
             }
         }

@@ -103,13 +103,15 @@ public class ServiceUpdaterTests {
     }
 
     [Fact]
-    public void UpdateCheckStopsRunningCopyOfExeNamedInList() {
+    public void UpdateCheckStopsRunningCopyOfExeNamedInListAndWaitsForItToExit() {
         var app = new Install();
         app["ManualCut_Tray.service"] = "Running";
-        File.Copy("/bin/sleep", Path.Combine(app.Dir, "x.exe"));
+        // A program holding 512 MB takes a while to exit once killed, and its file can't be
+        // written until then.
+        File.Copy("/usr/bin/python3", Path.Combine(app.Dir, "x.exe"));
         app["x.exe.new"] = "new x";
         app["ManualCut_Update.xml"] = "<Files>" + Install.Entry("x.exe", "new x") + "</Files>";
-        using var running = Process.Start(Path.Combine(app.Dir, "x.exe"), "60");
+        using var running = Process.Start(Path.Combine(app.Dir, "x.exe"), "-c \"import time; b = b'x' * (512 << 20); time.sleep(60)\"");
         try {
             app.Run(null, "update_check", "systray");
             Assert.Equal("new x", app["x.exe"]);
