@@ -26,8 +26,8 @@ namespace ServiceMaintenance {
                 Log(0, "Installing updated files...");
                 System.Threading.Thread.Sleep(1000);
 
-                Process[] lista = Process.GetProcessesByName("systray");
-                foreach (Process p in lista) {
+                Process[] trayProcesses = Process.GetProcessesByName("systray");
+                foreach (Process p in trayProcesses) {
                     Console.WriteLine("Found systray process. Killing...");
                     p.Kill();
                     // Kill is asynchronous, so the pause gives the process time to exit before its
@@ -35,13 +35,13 @@ namespace ServiceMaintenance {
                     System.Threading.Thread.Sleep(500);
                 }
 
-                string SourceFile2 = Environment.CurrentDirectory + "\\Update\\systray.exe";
-                string SourceFile = Environment.CurrentDirectory + "\\systray.exe";
-                string DestFile = Path.GetDirectoryName(SourceFile) + "\\" + Path.GetFileNameWithoutExtension(SourceFile) + ".old";
+                string UpdateFile = Environment.CurrentDirectory + "\\Update\\systray.exe";
+                string MainFile = Environment.CurrentDirectory + "\\systray.exe";
+                string DestFile = Path.GetDirectoryName(MainFile) + "\\" + Path.GetFileNameWithoutExtension(MainFile) + ".old";
                 // The backup comes first so that systray.old holds the previous version. If the
                 // file is missing, the copy throws and the run ends.
-                File.Copy(SourceFile, DestFile, true);
-                File.Copy(SourceFile2, SourceFile, true);
+                File.Copy(MainFile, DestFile, true);
+                File.Copy(UpdateFile, MainFile, true);
                 Console.WriteLine("Done.");
 
                 Process process = new Process();
@@ -60,8 +60,8 @@ namespace ServiceMaintenance {
                 Log(0, "Installing updated service...");
                 System.Threading.Thread.Sleep(1000);
 
-                Process[] listaHJ = Process.GetProcessesByName("PriraVik");
-                foreach (Process p in listaHJ) {
+                Process[] serviceProcesses = Process.GetProcessesByName("PriraVik");
+                foreach (Process p in serviceProcesses) {
                     Console.WriteLine("Found PriraVik process. killing...");
                     p.Kill();
                     System.Threading.Thread.Sleep(500);
