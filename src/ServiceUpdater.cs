@@ -146,7 +146,7 @@ namespace ServiceMaintenance {
 
             foreach (XmlNode node in result) {
                 String destName = node.Attributes["DestName"].Value;
-                String file = node.Attributes["DestName"].Value;
+                String file;
                 // Adds ".exe" when it is missing: "agent" becomes "agent.exe" and "agent.exe"
                 // stays as it is.
                 if (!destName.ToLower().EndsWith(".exe")){
@@ -214,7 +214,7 @@ namespace ServiceMaintenance {
         /// restores from it if the copy fails.
         /// </summary>
         private static void DownloadUpdate(string aFile){
-            string file = aFile;
+            string file;
             if (aFile.ToLower().EndsWith(".exe")){
                 file = aFile.Replace(".exe","") + ".exe";
             }else{
@@ -275,8 +275,7 @@ namespace ServiceMaintenance {
             }
             using (FileStream fs = File.OpenRead(filename)){
                 SHA1Managed sha = new SHA1Managed();
-                string retval = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", string.Empty);
-                return retval;
+                return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", string.Empty);
             }
         }
         /// <summary>
@@ -284,7 +283,7 @@ namespace ServiceMaintenance {
         /// of either sink are swallowed, so logging never stops the run.
         /// </summary>
         private static void Log(short type, string message){
-            EventLogEntryType SType = EventLogEntryType.Warning;
+            EventLogEntryType SType;
             switch (type){
                 case 0: SType = EventLogEntryType.Information; break;
                 case 1: SType = EventLogEntryType.Warning; break;
